@@ -23,7 +23,7 @@ namespace DontStopMeNow
             _errorMessage = customMessage;
             _continueExcecution = continueExecution;
 
-            using (StreamWriter w = new StreamWriter(@"..\..\Modules\DontStopMeNow\Errors.txt", true))
+            using (StreamWriter w = new StreamWriter(@"../../Modules/DontStopMeNow/Errors.txt", true))
             {
                 w.WriteLine("[" + DateTime.Now.ToString() + "]");
                 if (customMessage != null)

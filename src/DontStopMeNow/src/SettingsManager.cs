@@ -10,7 +10,7 @@ namespace DontStopMeNow
     internal static class SettingsManager
     {
         private static Settings MySettings { get; set; }
-        private const string _path = @"..\..\Modules\DontStopMeNow\ModuleData\Config.yaml";
+        private const string _path = @"../../Modules/DontStopMeNow/ModuleData/Config.yaml";
         private const int _targetVersion = 3;
 
         internal static Settings LoadSettings()
@@ -91,8 +91,8 @@ namespace DontStopMeNow
 
                         if (failed)
                         {
-                            File.Delete(@"..\..\Modules\DontStopMeNow\ModuleData\Config.yaml.failed");
-                            File.Move(_path, @"..\..\Modules\DontStopMeNow\ModuleData\Config.yaml.failed");
+                            File.Delete(@"../../Modules/DontStopMeNow/ModuleData/Config.yaml.failed");
+                            File.Move(_path, @"../../Modules/DontStopMeNow/ModuleData/Config.yaml.failed");
                             MySettings = new Settings { Config_Version = _targetVersion };
                             break;
                         }
