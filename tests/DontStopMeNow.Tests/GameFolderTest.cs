@@ -10,17 +10,22 @@ using Module = TaleWorlds.MountAndBlade.Module;
 
 namespace DontStopMeNow.Tests
 {
-    //Each test gets a game folder of its own, with the working directory in its bin/Win64_Shipping_Client as in the game.
+    //The tests play in a game folder, with the working directory in its bin/Win64_Shipping_Client as in the game;
+    //each test gets its Modules folder anew. Harmony keeps its log at the path of its first use, in the game folder.
     //The mod keeps its settings, state and patches in statics: each test starts them anew and takes its patches away.
     public abstract class GameFolderTest : IDisposable
     {
-        private const string HarmonyId = "com.melnovan.bannerlord.dontstopmenow";
+        protected const string HarmonyId = "com.melnovan.bannerlord.dontstopmenow";
         private readonly string _startDirectory = Directory.GetCurrentDirectory();
-        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "dsmn-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Folder = Path.Combine(Path.GetTempPath(), "DontStopMeNow.Tests");
         protected readonly StringWriter Chat = new StringWriter();
 
         protected GameFolderTest()
         {
+            if (Directory.Exists(ModuleFolder))
+            {
+                Directory.Delete(ModuleFolder, true);
+            }
             Directory.CreateDirectory(Path.Combine(Folder, "bin", "Win64_Shipping_Client"));
             Directory.SetCurrentDirectory(Path.Combine(Folder, "bin", "Win64_Shipping_Client"));
             Type mod = typeof(global::DontStopMeNow.DontStopMeNow);
@@ -56,9 +61,7 @@ namespace DontStopMeNow.Tests
         public void Dispose()
         {
             new Harmony(HarmonyId).UnpatchAll(HarmonyId);
-            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
             Directory.SetCurrentDirectory(_startDirectory);
-            Directory.Delete(Folder, true);
         }
     }
 }
