@@ -78,40 +78,32 @@ namespace DontStopMeNow.Tests
         }
 
         [Theory]
-        [InlineData("{}", "")]
-        [InlineData("{Affect_Ai: true}", "player")]
-        [InlineData("{Affect_Ai: true}", "cut")]
-        [InlineData("{Affect_Ai: true}", "swing")]
-        [InlineData("{Affect_Ai: true}", "sword")]
-        [InlineData("{Affect_Ai: true}", "arrow")]
-        [InlineData("{Affect_Ai: true}", "mounted")]
-        [InlineData("{Affect_Ai: true}", "slow")]
-        [InlineData("{Affect_Ai: true, Maximal_Speed: 5}", "")]
-        [InlineData("{Affect_Ai: true}", "weak")]
-        [InlineData("{Affect_Ai: true, Maximal_Damage: 40}", "")]
-        [InlineData("{Affect_Ai: true}", "behind")]
-        public void EachRuleCanStopTheRearUp(string rearUp, string changes)
+        //Each family of rules stops the rear-up of the hit above, changed as named.
+        [InlineData("{}", "", 0)]
+        [InlineData("{Affect_Ai: true}", "player", 0)]
+        [InlineData("{Affect_Ai: true}", "cut", 0)]
+        [InlineData("{Affect_Ai: true}", "swing", 0)]
+        [InlineData("{Affect_Ai: true}", "sword", 0)]
+        [InlineData("{Affect_Ai: true}", "arrow", 0)]
+        [InlineData("{Affect_Ai: true}", "mounted", 0)]
+        [InlineData("{Affect_Ai: true}", "slow", 0)]
+        [InlineData("{Affect_Ai: true, Maximal_Speed: 5}", "", 0)]
+        [InlineData("{Affect_Ai: true}", "weak", 0)]
+        [InlineData("{Affect_Ai: true, Maximal_Damage: 40}", "", 0)]
+        [InlineData("{Affect_Ai: true}", "behind", 0)]
+        //The settings allow what the game does not.
+        [InlineData("{Affect_Player: true}", "player", 1)]
+        [InlineData("{Affect_Ai: true, Allow_Cut_Damage: true, Allow_Swing_Attacks: true, Allow_All_Melee_Weapons: true}", "cut swing sword", 1)]
+        [InlineData("{Affect_Ai: true, Allow_Ranged_Weapons: true}", "arrow mounted", 1)]
+        [InlineData("{Affect_Ai: true, Allow_Mounted_Attacks: true}", "mounted", 1)]
+        [InlineData("{Affect_Ai: true, Minimal_Speed: ~, Minimal_Damage: ~}", "slow weak", 1)]
+        public void RearUpRules(string rearUp, string changes, int timesReared)
         {
             Start("RearUp: " + rearUp);
 
             Hit(changes);
 
-            Assert.Equal(0, _horse.TimesReared);
-        }
-
-        [Theory]
-        [InlineData("{Affect_Player: true}", "player")]
-        [InlineData("{Affect_Ai: true, Allow_Cut_Damage: true, Allow_Swing_Attacks: true, Allow_All_Melee_Weapons: true}", "cut swing sword")]
-        [InlineData("{Affect_Ai: true, Allow_Ranged_Weapons: true}", "arrow mounted")]
-        [InlineData("{Affect_Ai: true, Allow_Mounted_Attacks: true}", "mounted")]
-        [InlineData("{Affect_Ai: true, Minimal_Speed: ~, Minimal_Damage: ~}", "slow weak")]
-        public void SettingsAllowWhatTheGameDoesNot(string rearUp, string changes)
-        {
-            Start("RearUp: " + rearUp);
-
-            Hit(changes);
-
-            Assert.Equal(1, _horse.TimesReared);
+            Assert.Equal(timesReared, _horse.TimesReared);
         }
 
         [Fact]
