@@ -29,7 +29,7 @@ namespace DontStopMeNow.Tests
             Directory.CreateDirectory(Path.Combine(Folder, "bin", "Win64_Shipping_Client"));
             Directory.SetCurrentDirectory(Path.Combine(Folder, "bin", "Win64_Shipping_Client"));
             Type mod = typeof(global::DontStopMeNow.DontStopMeNow);
-            mod.GetField("_continueExcecution", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+            mod.GetField("_continueExecution", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
             mod.GetField("_errorMessage", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(SettingsManager).GetProperty("MySettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Console.SetOut(Chat);

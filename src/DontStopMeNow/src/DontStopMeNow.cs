@@ -11,7 +11,7 @@ namespace DontStopMeNow
 {
     public class DontStopMeNow : MBSubModuleBase
     {
-        private static bool _continueExcecution = true;
+        private static bool _continueExecution = true;
         private static string _errorMessage;
 
         internal static SettingsManager.Settings Settings { get; set; }
@@ -21,7 +21,7 @@ namespace DontStopMeNow
         internal static void HandleError(string customMessage, Exception exception, bool continueExecution)
         {
             _errorMessage = customMessage;
-            _continueExcecution = continueExecution;
+            _continueExecution = continueExecution;
 
             using (StreamWriter w = new StreamWriter(@"../../Modules/DontStopMeNow/Errors.txt", true))
             {
@@ -56,7 +56,7 @@ namespace DontStopMeNow
 
         protected override void OnBeforeInitialModuleScreenSetAsRoot()
         {
-            if (_continueExcecution)
+            if (_continueExecution)
             {
                 ModuleInfo moduleInfo = new ModuleInfo();
                 moduleInfo.Load("DontStopMeNow");
@@ -70,7 +70,7 @@ namespace DontStopMeNow
 
         public override void OnMissionBehaviourInitialize(Mission mission)
         {
-            if (_continueExcecution)
+            if (_continueExecution)
             {
                 mission.AddMissionBehaviour(new MissionWatcher());
             }
