@@ -123,9 +123,9 @@ namespace DontStopMeNow
 
                 //These just calculate how hard this horse collided with the other agent.
                 Vec3 attackerDir = attacker.GetMovementDirection();
-                Vec2 vec = victim.Position.AsVec2 - collisionData.CollisionGlobalPosition.AsVec2;
-                vec.Normalize();
-                float dot = Vec2.DotProduct(vec, attackerDir.AsVec2);
+                Vec2 collisionToVictim = victim.Position.AsVec2 - collisionData.CollisionGlobalPosition.AsVec2;
+                collisionToVictim.Normalize();
+                float dot = Vec2.DotProduct(collisionToVictim, attackerDir.AsVec2);
                 float relativeVelocityMagnitude = (attacker.Velocity - victim.Velocity.ProjectOnUnitVector(attackerDir)).Length * dot;
 
                 //Here the collision energy is calculated then multiplied by the given values. It's stored in magnitude.
@@ -186,11 +186,11 @@ namespace DontStopMeNow
             private static float RetrieveModelMountChargeDamageModifier(Agent mount)
             {
                 Equipment spawnEquipment = mount.SpawnEquipment;
-                EquipmentElement equipmentElement = spawnEquipment[EquipmentIndex.Horse];
-                EquipmentElement equipmentElement2 = spawnEquipment[EquipmentIndex.HorseHarness];
+                EquipmentElement horse = spawnEquipment[EquipmentIndex.Horse];
+                EquipmentElement harness = spawnEquipment[EquipmentIndex.HorseHarness];
 
-                float num = equipmentElement.GetBaseHorseCharge(equipmentElement2);
-                return mount.GetAgentDrivenPropertyValue(DrivenProperty.MountChargeDamage) / num;
+                float baseHorseCharge = horse.GetBaseHorseCharge(harness);
+                return mount.GetAgentDrivenPropertyValue(DrivenProperty.MountChargeDamage) / baseHorseCharge;
             }
         }
 
