@@ -144,14 +144,13 @@ namespace DontStopMeNow
                     //BoneIndex, StrikeType, IsFalternativeAttack, SwingDirection, Direction, Position, VictimBodyPart, DamageCalculated (true), AttackType, GetRealBlowSide, VictimBodyPart, InflictedDamage, SelfInflictedDamage and AbsorbedByArmor
                     //The AttackCollisionData was maybe a bit aggressive when filling in the variables.
                     //But it works so whatever.
-                    Blow blow = b;
-                    blow.BaseMagnitude = magnitude;
-                    blow.MovementSpeedDamageModifier = collisionData.MovementSpeedDamageModifier;
-                    blow.InflictedDamage = inflictedDamage;
-                    blow.SelfInflictedDamage = collisionData.SelfInflictedDamage;
-                    blow.AbsorbedByArmor = absorbedDamage;
-                    blow.DamageCalculated = true;
-                    attacker.RegisterBlow(blow);
+                    b.BaseMagnitude = magnitude;
+                    b.MovementSpeedDamageModifier = collisionData.MovementSpeedDamageModifier;
+                    b.InflictedDamage = inflictedDamage;
+                    b.SelfInflictedDamage = collisionData.SelfInflictedDamage;
+                    b.AbsorbedByArmor = absorbedDamage;
+                    b.DamageCalculated = true;
+                    attacker.RegisterBlow(b);
 
                     //This will print the damage received in the in game chat box.
                     if (Settings.Charge.Print_Received_Damage && (attacker.RiderAgent?.IsPlayerControlled ?? false))
@@ -330,7 +329,7 @@ namespace DontStopMeNow
             //Maybe I broke this into too many pieces.
             private static bool IsValidAngle(Vec3 blowDir, Vec3 agentDir)
             {
-                return Vec3.DotProduct(blowDir, agentDir) < Math.Cos((180 - (Settings.RearUp.Frontal_Angle / 2)) * Math.PI / 180); ;
+                return Vec3.DotProduct(blowDir, agentDir) < Math.Cos((180 - (Settings.RearUp.Frontal_Angle / 2)) * Math.PI / 180);
             }
 
             //This forces a horse to wait a bit before being able to rear up again.
