@@ -6,7 +6,7 @@ using Module = TaleWorlds.MountAndBlade.Module;
 
 namespace DontStopMeNow.Tests
 {
-    //Jobs 1 and 2: the mod loaded from its SubModule.xml, as the game loads it.
+    //The mod loaded from its SubModule.xml, as the game loads it.
     public class LoadTests : GameFolderTest
     {
         [Fact]

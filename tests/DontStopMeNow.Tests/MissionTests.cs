@@ -6,7 +6,7 @@ using Mod = global::DontStopMeNow.DontStopMeNow;
 
 namespace DontStopMeNow.Tests
 {
-    //Jobs 4 to 7: the mod's patches at work in a mission, with the settings of a user's Config.yaml.
+    //The mod's patches at work in a mission, with the settings of a user's Config.yaml.
     //Horses have a charge of 30 and a harness of 25 armour, footmen 25 armour: armour takes a fifth of a magnitude.
     public class MissionTests : GameFolderTest
     {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DontStopMeNow.Tests
 {
-    //Jobs 1 and 3: Config.yaml as SettingsManager creates, reads and brings it up to version 3.
+    //Config.yaml as SettingsManager creates, reads and brings it up to version 3.
     public class SettingsTests : GameFolderTest
     {
         [Theory]
